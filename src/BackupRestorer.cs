@@ -1,4 +1,3 @@
-using RalnoVel.BakTracker.Resources;
 using System;
 using System.Diagnostics;
 using System.IO;

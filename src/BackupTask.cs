@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq.Expressions;
 using System.Reflection;
 using Csla;
-using Csla.Data;
 using Csla.Rules;
 using Csla.Rules.CommonRules;
 

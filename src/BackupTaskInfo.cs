@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 using Csla;
-using Csla.Serialization;
 using System.Linq.Expressions;
 using Softbiz.Business.Csla;
 using Softbiz.Business;
@@ -39,8 +38,8 @@ namespace RalnoVel.BakTracker.Business
 
     public DateTime? LastRunDate { get; private set; }
 
-    public static readonly PropertyInfo<DateTime?> LastRunResultProperty =
-      RP<DateTime?>(p => p.LastRunResult, StringsBtb.LastRunResult);
+    public static readonly PropertyInfo<string> LastRunResultProperty =
+      RP<string>(p => p.LastRunResult, StringsBtb.LastRunResult);
 
     public string LastRunResult { get; private set; }
 

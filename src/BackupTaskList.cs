@@ -4,8 +4,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq.Expressions;
 using Csla;
-using Csla.Data;
-using Csla.Serialization;
 using Softbiz.Business;
 using Softbiz.Business.Csla;
 

@@ -1,5 +1,4 @@
 using System;
-using RalnoVel.BakTracker.Resources;
 
 namespace RalnoVel.BakTracker.Business
 {

@@ -6,6 +6,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using Microsoft.Win32;
+using Softbiz.Business;
 
 namespace RalnoVel.BakTracker.Business
 {
