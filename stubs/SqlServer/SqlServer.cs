@@ -372,7 +372,7 @@ namespace SqlServer
             {
                 Int(0).UShort(0x01);
                 if (rows.Count > 0 && rows[0][i] is int)
-                    Byte(0x38);
+                    Byte(0x26).Byte(4);
                 else
                     Byte(0xE7).UShort(8000).Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 });
                 BVarChar(columns[i]);
@@ -383,7 +383,7 @@ namespace SqlServer
                 foreach (var value in row)
                 {
                     if (value is int)
-                        Int((int)value);
+                        Byte(4).Int((int)value);
                     else if (value == null)
                         UShort(0xFFFF);
                     else

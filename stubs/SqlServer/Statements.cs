@@ -135,6 +135,7 @@ namespace SqlServer
         private readonly List<KeyValuePair<Regex, Action<Match>>> m_statements = new List<KeyValuePair<Regex, Action<Match>>>();
         private bool m_noCount;
         private bool m_skip;
+        private int m_rowCount;
 
         public Batch(Instance instance, string database, Dictionary<string, object> parameters, TokenWriter tokens, bool rpc)
         {
@@ -151,11 +152,11 @@ namespace SqlServer
             Add(@"RESTORE\s+DATABASE\s+(?<db>ID)\s+FROM\s+DISK\s*=\s*(?<path>LIT)(\s+WITH\s+(REPLACE|MOVE\s+(?<from>LIT)\s+TO\s+(?<to>LIT))(\s*,\s*(REPLACE|MOVE\s+(?<from>LIT)\s+TO\s+(?<to>LIT)))*)?", Restore);
             Add(@"IF\s*\(\s*\(\s*SELECT\s+db_id\s*\(\s*(?<name>LIT)\s*\)\s*\)\s*IS\s+NOT\s+NULL\s*\)\s*BEGIN\b", m => m_skip = m_instance.FindDatabase(Literal(m, "name")) == null);
             Add(@"END\b", m => { });
-            Add(@"ALTER\s+DATABASE\s+(?<db>ID)\s+SET\s+single_user\s+WITH\s+ROLLBACK\s+IMMEDIATE", m => RequireDatabase(Identifier(m, "db"), 5069, "ALTER DATABASE statement failed."));
+            Add(@"ALTER\s+DATABASE\s+(?<db>ID)\s+SET\s+single_user\s+WITH\s+ROLLBACK\s+IMMEDIATE", SingleUser);
             Add(@"DROP\s+DATABASE\s+(?<db>ID)", Drop);
-            Add(@"SELECT\s+1\s+FROM\s+sys\.databases\s+WHERE\s+name\s*=\s*(?<name>LIT)", m => Select("", m_instance.Databases.Where(n => n.Equals(Literal(m, "name"), StringComparison.OrdinalIgnoreCase)).Select(n => (object)1)));
+            Add(@"SELECT\s+1\s+FROM\s+sys\.databases\s+WHERE\s+name\s*=\s*(?<name>LIT)", m => Select(new[] { "" }, m_instance.Databases.Where(n => n.Equals(Literal(m, "name"), StringComparison.OrdinalIgnoreCase)).Select(n => new object[] { 1 }).ToList()));
             Add(@"SELECT\s+name\s+FROM\s+sys\.databases\s+WHERE\s+name\s+NOT\s+IN\s*\(\s*(?<name>LIT)(\s*,\s*(?<name>LIT))*\s*\)\s+AND\s+is_distributor\s*<>\s*1", m =>
-                Select("name", m_instance.Databases.Where(n => !m.Groups["name"].Captures.Cast<Capture>().Any(c => Unquote(c.Value).Equals(n, StringComparison.OrdinalIgnoreCase)))));
+                Select(new[] { "name" }, m_instance.Databases.Where(n => !m.Groups["name"].Captures.Cast<Capture>().Any(c => Unquote(c.Value).Equals(n, StringComparison.OrdinalIgnoreCase))).Select(n => new object[] { n }).ToList()));
         }
 
         /// <summary>Gets the database that the batch ends in.</summary>
@@ -190,6 +191,7 @@ namespace SqlServer
                 if (m_skip && !statement.Key.Value.StartsWith("END", StringComparison.OrdinalIgnoreCase))
                     continue;
                 m_skip = false;
+                m_rowCount = -1;
                 try
                 {
                     statement.Value(statement.Key);
@@ -205,7 +207,10 @@ namespace SqlServer
                     m_tokens.Done(m_doneToken, 0x02, 0);
                     return;
                 }
-                m_tokens.Done(m_doneToken, 0x01, 0);
+                if (m_rowCount < 0 || m_noCount)
+                    m_tokens.Done(m_doneToken, 0x01, 0);
+                else
+                    m_tokens.Done(m_doneToken, 0x11, m_rowCount);
             }
         }
 
@@ -246,10 +251,10 @@ namespace SqlServer
             m_tokens.Message(0xAB, number, 1, 0, string.Format(format, args), m_instance.Name);
         }
 
-        private void Select(string column, IEnumerable<object> values)
+        private void Select(string[] columns, List<object[]> rows)
         {
-            var rows = values.Select(v => new[] { v }).ToList();
-            m_tokens.Rows(new[] { column }, rows).Done(m_doneToken, m_noCount ? 0x01 : 0x11, rows.Count);
+            m_tokens.Rows(columns, rows);
+            m_rowCount = rows.Count;
         }
         #endregion
 
@@ -315,8 +320,7 @@ namespace SqlServer
         private void RestoreFileList(Match match)
         {
             var files = ReadBackup(Literal(match, "path"), "RESTORE FILELIST is terminating abnormally.");
-            var rows = files.Select(f => new object[] { f.LogicalName, f.PhysicalName, f.Type }).ToList();
-            m_tokens.Rows(new[] { "LogicalName", "PhysicalName", "Type" }, rows).Done(m_doneToken, m_noCount ? 0x01 : 0x11, rows.Count);
+            Select(new[] { "LogicalName", "PhysicalName", "Type" }, files.Select(f => new object[] { f.LogicalName, f.PhysicalName, f.Type }).ToList());
         }
 
         /// <summary>Writes the files of the backup to their MOVE paths, or else to their original paths.</summary>
@@ -338,6 +342,12 @@ namespace SqlServer
             foreach (var file in files)
                 File.WriteAllBytes(targets[file.LogicalName], file.Data);
             Processed("RESTORE DATABASE", database, files, stopwatch);
+        }
+
+        private void SingleUser(Match match)
+        {
+            RequireDatabase(Identifier(match, "db"), 5069, "ALTER DATABASE statement failed.");
+            Info(5060, "Nonqualified transactions are being rolled back. Estimated rollback completion: 100%.");
         }
 
         private void Drop(Match match)
