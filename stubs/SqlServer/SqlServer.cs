@@ -71,7 +71,7 @@ namespace SqlServer
                 var remote = new IPEndPoint(IPAddress.Any, 0);
                 var request = browser.Receive(ref remote);
                 string asked = request.Length > 1 ? Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0') : string.Empty;
-                if (request[0] == 0x03 || (request[0] == 0x04 && asked.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                if (request.Length > 0 && (request[0] == 0x03 || (request[0] == 0x04 && asked.Equals(name, StringComparison.OrdinalIgnoreCase))))
                     browser.Send(response, response.Length, remote);
             }
         }
@@ -117,8 +117,11 @@ namespace SqlServer
                             Send(new TokenWriter().Done(0xFD, 0x20, 0));
                     }
                 }
-                catch (IOException)
+                catch (Exception ex)
                 {
+                    // A broken connection or a request that the stand-in can't read ends this
+                    // connection only.
+                    Console.Error.WriteLine(ex.Message);
                 }
             }
         }

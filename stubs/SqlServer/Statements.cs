@@ -156,7 +156,7 @@ namespace SqlServer
             Add(@"DROP\s+DATABASE\s+(?<db>ID)", Drop);
             Add(@"SELECT\s+1\s+FROM\s+sys\.databases\s+WHERE\s+name\s*=\s*(?<name>LIT)", m => Select(new[] { "" }, m_instance.Databases.Where(n => n.Equals(Literal(m, "name"), StringComparison.OrdinalIgnoreCase)).Select(n => new object[] { 1 }).ToList()));
             Add(@"SELECT\s+name\s+FROM\s+sys\.databases\s+WHERE\s+name\s+NOT\s+IN\s*\(\s*(?<name>LIT)(\s*,\s*(?<name>LIT))*\s*\)\s+AND\s+is_distributor\s*<>\s*1", m =>
-                Select(new[] { "name" }, m_instance.Databases.Where(n => !m.Groups["name"].Captures.Cast<Capture>().Any(c => Unquote(c.Value).Equals(n, StringComparison.OrdinalIgnoreCase))).Select(n => new object[] { n }).ToList()));
+                Select(new[] { "name" }, m_instance.Databases.Where(n => !m.Groups["name"].Captures.Cast<Capture>().Any(c => Value(c.Value).Equals(n, StringComparison.OrdinalIgnoreCase))).Select(n => new object[] { n }).ToList()));
         }
 
         /// <summary>Gets the database that the batch ends in.</summary>
@@ -223,7 +223,12 @@ namespace SqlServer
 
         private string Literal(Match match, string group)
         {
-            var value = match.Groups[group].Value;
+            return Value(match.Groups[group].Value);
+        }
+
+        /// <summary>Gets the value of a string literal, or of a parameter.</summary>
+        private string Value(string value)
+        {
             if (!value.StartsWith("@"))
                 return Unquote(value);
             object parameter;
