@@ -110,7 +110,7 @@ namespace SqlServer
                         else if (type == 0x10 && !Login(data))
                             return;
                         else if (type == 0x01)
-                            Execute(Encoding.Unicode.GetString(data, SkipAllHeaders(data), data.Length - SkipAllHeaders(data)), null, false);
+                            RunBatch(data);
                         else if (type == 0x03)
                             Rpc(data);
                         else if (type == 0x06)
@@ -205,13 +205,14 @@ namespace SqlServer
         {
             var tokens = new TokenWriter();
             string database = LoginString(data, 68);
+            string found = database.Length > 0 ? m_instance.FindDatabase(database) : "master";
             if ((data[25] & 0x80) != 0)
                 tokens.Message(0xAA, 18452, 1, 14, "Login failed. Windows authentication is not available on this SQL Server stand-in; use a SQL Server login.", m_instance.Name);
-            else if (database.Length > 0 && m_instance.FindDatabase(database) == null)
+            else if (found == null)
                 tokens.Message(0xAA, 4060, 1, 11, string.Format("Cannot open database \"{0}\" requested by the login. The login failed.", database), m_instance.Name);
             else
             {
-                m_database = database.Length > 0 ? m_instance.FindDatabase(database) : "master";
+                m_database = found;
                 tokens.EnvChange(1, m_database, "master");
                 tokens.Byte(0xE3).UShort(3 + s_collation.Length).Byte(7).Byte((byte)s_collation.Length).Bytes(s_collation).Byte(0);
                 var progName = "Microsoft SQL Server";
@@ -237,6 +238,13 @@ namespace SqlServer
         private static int SkipAllHeaders(byte[] data)
         {
             return (int)BitConverter.ToUInt32(data, 0);
+        }
+
+        /// <summary>Runs a SQL batch: its text follows the headers.</summary>
+        private void RunBatch(byte[] data)
+        {
+            int start = SkipAllHeaders(data);
+            Execute(Encoding.Unicode.GetString(data, start, data.Length - start), null, false);
         }
 
         /// <summary>Runs sp_executesql: the statement, its declarations, then the named parameter values.</summary>
