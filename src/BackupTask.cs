@@ -9,6 +9,8 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using Csla;
 using Csla.Rules;
 using Csla.Rules.CommonRules;
@@ -389,7 +391,7 @@ namespace RalnoVel.BakTracker.Business
       m_databaseName = row.DatabaseName;
       m_integratedSecurity = row.IntegratedSecurity;
       m_userName = row.UserName;
-      m_password = row.Password;
+      m_password = UnprotectPassword(row.Password);
       m_destinationFolder = row.DestinationFolder;
       m_deleteBackupsOlderThanXDays = row.DeleteBackupsOlderThanXDays;
       m_appendTimestamp = row.AppendTimestamp;
@@ -425,7 +427,7 @@ namespace RalnoVel.BakTracker.Business
       row.DatabaseName = (m_databaseName = m_databaseName.Trim());
       row.IntegratedSecurity = m_integratedSecurity;
       row.UserName = (m_userName = m_userName.Trim());
-      row.Password = (m_password = m_password.Trim());
+      row.Password = ProtectPassword(m_password = m_password.Trim());
       row.DestinationFolder = (m_destinationFolder = m_destinationFolder.Trim());
       row.DeleteBackupsOlderThanXDays = m_deleteBackupsOlderThanXDays;
       row.AppendTimestamp = m_appendTimestamp;
@@ -442,6 +444,37 @@ namespace RalnoVel.BakTracker.Business
       // Creates the data folder on first save; it does nothing if the folder exists.
       Directory.CreateDirectory(folder);
       ds.WriteXml(fileName);
+    }
+
+    /// <summary>
+    /// Encrypts the password for the task file with the data protection of the current user, the
+    /// user whose scheduled task reads it back.
+    /// </summary>
+    private static string ProtectPassword(string password)
+    {
+      byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser);
+      return Convert.ToBase64String(protectedBytes);
+    }
+
+    /// <summary>
+    /// Decrypts a password written by ProtectPassword. A task file saved before passwords were
+    /// encrypted holds it as plain text, which is returned as it stands.
+    /// </summary>
+    private static string UnprotectPassword(string storedPassword)
+    {
+      try
+      {
+        byte[] bytes = ProtectedData.Unprotect(Convert.FromBase64String(storedPassword), null, DataProtectionScope.CurrentUser);
+        return Encoding.UTF8.GetString(bytes);
+      }
+      catch (FormatException)
+      {
+        return storedPassword;
+      }
+      catch (CryptographicException)
+      {
+        return storedPassword;
+      }
     }
 
     protected override void DataPortal_DeleteSelf()

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Csla.Rules;
 using Microsoft.Win32.TaskScheduler;
 using RalnoVel.BakTracker.Business;
@@ -58,14 +59,20 @@ namespace RalnoVel.BakTracker.Tests
             task.MaxNumberOfBackupsPerDay = 3;
             task.DeleteBackupsOlderThanXDays = 7;
             task.AppendTimestamp = false;
+            task.Password = " Secret1 ";
             task = task.Save();
 
             var folder = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), @"TeldaLin Software\BakTracker");
-            Assert.True(File.Exists(Path.Combine(folder, task.Id + ".xml")));
+            var fileName = Path.Combine(folder, task.Id + ".xml");
+            Assert.DoesNotContain("Secret1", File.ReadAllText(fileName));
             var loaded = BackupTask.GetBackupTask(task.Id);
             Assert.False(loaded.IsNew);
-            Assert.Equal(new object[] { "Nightly", "Sales", BakTrackerFixture.INSTANCE, task.StartTime, CompressionType.Zip, ScheduleFrequency.Every2Hours, 3, 7, false },
-                new object[] { loaded.Name, loaded.DatabaseName, loaded.InstanceName, loaded.StartTime, loaded.CompressionType, loaded.ScheduleFrequency, loaded.MaxNumberOfBackupsPerDay, loaded.DeleteBackupsOlderThanXDays, loaded.AppendTimestamp });
+            Assert.Equal(new object[] { "Nightly", "Sales", BakTrackerFixture.INSTANCE, task.StartTime, CompressionType.Zip, ScheduleFrequency.Every2Hours, 3, 7, false, "Secret1" },
+                new object[] { loaded.Name, loaded.DatabaseName, loaded.InstanceName, loaded.StartTime, loaded.CompressionType, loaded.ScheduleFrequency, loaded.MaxNumberOfBackupsPerDay, loaded.DeleteBackupsOlderThanXDays, loaded.AppendTimestamp, loaded.Password });
+
+            // A task file written before passwords were encrypted still loads its plain password.
+            File.WriteAllText(fileName, Regex.Replace(File.ReadAllText(fileName), "<Password>.*</Password>", "<Password>Plain1</Password>"));
+            Assert.Equal("Plain1", BackupTask.GetBackupTask(task.Id).Password);
         }
 
         [Fact]
