@@ -19,12 +19,18 @@ namespace RalnoVel.BakTracker.Business
         private BackupResult m_result = BackupResult.Success;
         private string m_outputOneLine = null;
         private MultiValueSortItem m_resultSort = null;
+        /// <summary>The date of this item's row in the log, by which the row is found again.</summary>
+        private DateTime m_rowDate;
 
         /// <summary>Gets or sets the start date and time of the backup</summary>
         public DateTime Date
         {
             get { return GetProperty(DateProperty, m_date); }
-            set { SetProperty(DateProperty, ref m_date, value); }
+            set
+            {
+                SetProperty(DateProperty, ref m_date, value);
+                m_resultSort = null;
+            }
         }
         public static readonly PropertyInfo<DateTime> DateProperty = RP<DateTime>(p => p.Date, StringsBtb.Date);
 
@@ -120,6 +126,7 @@ namespace RalnoVel.BakTracker.Business
         private void Child_Fetch(DsBackupLogItem.BackupLogItemRow row)
         {
             m_date = row.Date;
+            m_rowDate = row.Date;
             m_output = row.Output;
             m_result = (BackupResult)row.Result;
         }
@@ -135,8 +142,9 @@ namespace RalnoVel.BakTracker.Business
         {
             foreach (DsBackupLogItem.BackupLogItemRow row in table.Rows)
             {
-                // Rows are matched by Date alone, so two items with the same date would collide.
-                if (row.Date == m_date)
+                // Rows are matched by the date they were stored with, so two items with the same
+                // date would collide.
+                if (row.Date == m_rowDate)
                 {
                     SetData(row);
                     break;
@@ -147,8 +155,10 @@ namespace RalnoVel.BakTracker.Business
         private void SetData(DsBackupLogItem.BackupLogItemRow row)
         {
             row.Date = m_date;
+            m_rowDate = m_date;
             // The stored text is trimmed both in the row and in this object.
             m_output = m_output.Trim();
+            m_outputOneLine = null;
             row.Output = m_output;
             row.Result = (int)m_result;
         }
@@ -160,7 +170,7 @@ namespace RalnoVel.BakTracker.Business
             for (int i = rowCollection.Count - 1; i >= 0; i--)
             {
                 var row = (DsBackupLogItem.BackupLogItemRow)rowCollection[i];
-                if (row.Date == m_date)
+                if (row.Date == m_rowDate)
                 {
                     row.Delete();
                     break;
