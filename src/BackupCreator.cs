@@ -97,6 +97,7 @@ namespace RalnoVel.BakTracker.Business
                 process.BeginOutputReadLine();
 
                 process.WaitForExit();
+                process.Close();
 
                 // Success is judged only by the client's messages, not by its exit code.
                 string lower = Output.ToLower();

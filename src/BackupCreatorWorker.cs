@@ -28,10 +28,17 @@ namespace RalnoVel.BakTracker.Business
         {
             base.OnDoWork(e);
 
-            // Subscribed inside DoWork so progress is only reported while the worker is running.
+            // Subscribed inside DoWork and removed when the backup ends, so progress is only
+            // reported while the worker is running.
             BackupCreator.OutputChanged += OnOutputChanged;
-            
-            BackupCreator.CreateBackup();
+            try
+            {
+                BackupCreator.CreateBackup();
+            }
+            finally
+            {
+                BackupCreator.OutputChanged -= OnOutputChanged;
+            }
         }
 
         private void OnOutputChanged(object sender, EventArgs e)

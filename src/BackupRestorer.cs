@@ -74,6 +74,7 @@ namespace RalnoVel.BakTracker.Business
                 // before the finally block deletes the script and staged backup.
                 process.BeginOutputReadLine();
                 process.WaitForExit();
+                process.Close();
             }
             catch (Exception ex)
             {
@@ -136,11 +137,17 @@ namespace RalnoVel.BakTracker.Business
             {
                 var extractionFolder = @Path.Combine(m_instanceBackupFolder, "temp" + tempBakFileName);
                 Directory.CreateDirectory(extractionFolder);
-                var tempBak = ExtractCompressedBackupFile(extractionFolder);
-                File.Copy(tempBak, m_tempBak);
-                // Only the extracted .bak is kept; the extraction folder and anything else
-                // unpacked are removed.
-                Directory.Delete(extractionFolder, true);
+                try
+                {
+                    var tempBak = ExtractCompressedBackupFile(extractionFolder);
+                    File.Copy(tempBak, m_tempBak);
+                }
+                finally
+                {
+                    // Only the extracted .bak is kept; the extraction folder and anything else
+                    // unpacked are removed, also when no .bak was found or the copy failed.
+                    Directory.Delete(extractionFolder, true);
+                }
             }
             else
             {

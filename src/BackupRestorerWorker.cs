@@ -26,8 +26,14 @@ namespace RalnoVel.BakTracker.Business
             base.OnDoWork(e);
 
             BackupRestorer.OutputChanged += OnOutputChanged;
-
-            BackupRestorer.RestoreBackup();
+            try
+            {
+                BackupRestorer.RestoreBackup();
+            }
+            finally
+            {
+                BackupRestorer.OutputChanged -= OnOutputChanged;
+            }
         }
 
         private void OnOutputChanged(object sender, EventArgs e)

@@ -127,6 +127,7 @@ namespace RalnoVel.BakTracker.Business
                 if (s_comparer.Equals(name, instanceName))
                 {
                     string setupName = key.GetValue(name).ToString();
+                    key.Close();
 
                     key = Registry.LocalMachine.OpenSubKey(string.Format(@"{0}\{1}\Setup", REGISTRY_SQL_SERVER, setupName));
                     if (key == null)
@@ -136,6 +137,7 @@ namespace RalnoVel.BakTracker.Business
                     }
 
                     object value = key.GetValue(SQLPATH);
+                    key.Close();
                     if (value == null)
                     {
                         string msg = string.Format("Microsoft SQL Server instance {0} path could not be read from the Registry.", name);
@@ -146,6 +148,7 @@ namespace RalnoVel.BakTracker.Business
                 }
             }
 
+            key.Close();
             string errMsg = string.Format("Microsoft SQL Server instance {0} could not be found.", instanceName);
             throw new Exception(errMsg);
         }
@@ -298,10 +301,12 @@ namespace RalnoVel.BakTracker.Business
                 return null;
 
             var key = microsoftSqlServerKey.OpenSubKey(subKeyName);
+            microsoftSqlServerKey.Close();
             if (key == null)
                 return null;
 
             object value = key.GetValue(valueName);
+            key.Close();
             if (value == null)
                 return null;
 
