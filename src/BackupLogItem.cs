@@ -6,7 +6,8 @@ using Softbiz.Business.Csla;
 namespace RalnoVel.BakTracker.Business
 {
     /// <summary>
-    /// One stored run of a backup task, keyed by its start Date when rows are updated or deleted.
+    /// One stored run of a backup task, keyed by the start Date it was stored with when rows are
+    /// updated or deleted.
     /// </summary>
     [global::System.Serializable]
     public class BackupLogItem : CoreBusinessBase<BackupLogItem>
