@@ -9,7 +9,7 @@ namespace RalnoVel.BakTracker.Business
     /// One stored run of a backup task, keyed by the start Date it was stored with when rows are
     /// updated or deleted.
     /// </summary>
-    [global::System.Serializable]
+    [Serializable]
     public class BackupLogItem : CoreBusinessBase<BackupLogItem>
     {
         /// <summary>

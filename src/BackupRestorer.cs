@@ -51,8 +51,8 @@ namespace RalnoVel.BakTracker.Business
                 // Logical names come from the staged copy, so this must follow the copy; the MOVE
                 // clauses in the script depend on them.
                 SqlHelper.GetLogicalNames(RestoreTask.ConnectionString, m_tempBak, out m_dbLogicalName, out m_logLogicalName);
-                m_dbFileName = @Path.Combine(m_instanceDataFolder, RestoreTask.DatabaseName + ".mdf");
-                m_logFileName = @Path.Combine(m_instanceDataFolder, RestoreTask.DatabaseName + "_log.ldf");
+                m_dbFileName = Path.Combine(m_instanceDataFolder, RestoreTask.DatabaseName + ".mdf");
+                m_logFileName = Path.Combine(m_instanceDataFolder, RestoreTask.DatabaseName + "_log.ldf");
                 CreateSqlFile();
                 // Output lines are appended to this buffer so earlier output, including any
                 // earlier exception text, is kept ahead of the tool's lines.
@@ -132,10 +132,10 @@ namespace RalnoVel.BakTracker.Business
             // A fresh GUID name keeps concurrent or repeated restores from colliding in the shared
             // backup folder.
             var tempBakFileName = Guid.NewGuid().ToString();
-            m_tempBak = @Path.Combine(m_instanceBackupFolder, tempBakFileName + ".bak");
+            m_tempBak = Path.Combine(m_instanceBackupFolder, tempBakFileName + ".bak");
             if (RestoreTask.IsBackUpFileCompressed)
             {
-                var extractionFolder = @Path.Combine(m_instanceBackupFolder, "temp" + tempBakFileName);
+                var extractionFolder = Path.Combine(m_instanceBackupFolder, "temp" + tempBakFileName);
                 Directory.CreateDirectory(extractionFolder);
                 try
                 {
@@ -255,7 +255,7 @@ namespace RalnoVel.BakTracker.Business
 
         private void SetSqlFileName()
         {
-            m_sqlFileName = @Path.Combine(m_tempFolder, Guid.NewGuid().ToString() + ".sql");
+            m_sqlFileName = Path.Combine(m_tempFolder, Guid.NewGuid().ToString() + ".sql");
         }
 
         private string GetSqlCmdArguments()

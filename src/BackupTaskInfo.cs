@@ -62,7 +62,7 @@ namespace RalnoVel.BakTracker.Business
         else
         {
           LastRunDate = lastRunBackupLogItem.Date;
-          LastRunResult = BackupResultExtensions.GetFriendlyName(lastRunBackupLogItem.Result);
+          LastRunResult = lastRunBackupLogItem.Result.GetFriendlyName();
         }
 
         // Change notices are raised explicitly because these are plain auto-properties, not
@@ -72,7 +72,7 @@ namespace RalnoVel.BakTracker.Business
       }
       catch (Exception ex)
       {
-        System.DumpExtensions.Dump(ex);
+        ex.Dump();
       }
     }
 
