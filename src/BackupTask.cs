@@ -384,7 +384,7 @@ namespace RalnoVel.BakTracker.Business
       DsBackupTask.BackupTaskDataTable table = ds.BackupTask;
 
       // Each file holds exactly one task row; a file without rows throws here.
-      DsBackupTask.BackupTaskRow row = (DsBackupTask.BackupTaskRow)table.Rows[0];
+      DsBackupTask.BackupTaskRow row = table[0];
       m_id = row.Id;
       m_name = row.Name;
       m_instanceName = row.InstanceName;

@@ -86,13 +86,7 @@ namespace RalnoVel.BakTracker.Business
         {
             get
             {
-                const string server = ".";
-                string instanceName = m_instanceName;
-                const string defaultDatabaseName = "master";
-                bool integratedSecurity = m_integratedSecurity;
-                string userName = m_userName;
-                string password = m_password;
-                return DatabaseHelper.FormatConnectionString(server, instanceName, defaultDatabaseName, integratedSecurity, userName, password);
+                return DatabaseHelper.FormatConnectionString(".", m_instanceName, "master", m_integratedSecurity, m_userName, m_password);
             }
         }
 
