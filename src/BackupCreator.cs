@@ -405,18 +405,18 @@ namespace RalnoVel.BakTracker.Business
             }
         }
 
-        private void Process7ZipOutput(string output, long ellapesedMilliseconds, FileInfo fileInfo)
+        private void Process7ZipOutput(string output, long elapsedMilliseconds, FileInfo fileInfo)
         {
             // A run shorter than a millisecond gives zero seconds and an infinite speed.
-            double seconds = ellapesedMilliseconds / 1000.0;
+            double seconds = elapsedMilliseconds / 1000.0;
             // Speed is archive size in MB per second, e.g. 10485760 bytes in 2 s is 5 MB/s.
             double speed = (fileInfo.Length / seconds / 1024.0 / 1024.0);
-            string s = string.Format(StringsBtb.ArchiveCreatedSuccessfully, seconds, speed);
+            string successMessage = string.Format(StringsBtb.ArchiveCreatedSuccessfully, seconds, speed);
 
             // Strips the 7-Zip banner and replaces its success line with the timing message.
             output = output.Replace("7-Zip (A) 9.20  Copyright (c) 1999-2010 Igor Pavlov  2010-11-18", string.Empty)
                            .Replace("Scanning", string.Empty)
-                           .Replace("Everything is Ok", s)
+                           .Replace("Everything is Ok", successMessage)
                            ;
             output = output.Trim();
             

@@ -48,12 +48,12 @@ namespace RalnoVel.BakTracker.Business
         {
             BackupLogItem lastItem = null;
             DateTime lastDate = DateTime.MinValue;
-            foreach (var bvi in this)
+            foreach (var backupLogItem in this)
             {
-                if (bvi.Date > lastDate)
+                if (backupLogItem.Date > lastDate)
                 {
-                    lastItem = bvi;
-                    lastDate = bvi.Date;
+                    lastItem = backupLogItem;
+                    lastDate = backupLogItem.Date;
                 }
             }
             return lastItem;

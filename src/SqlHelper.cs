@@ -180,8 +180,8 @@ namespace RalnoVel.BakTracker.Business
         public static string GetInstanceDataFolder(string instanceFolder, string instanceName)
         {
             // For example, "C:\Program Files\...\MSSQL" becomes "...\MSSQL\Data".
-            string backupFolder = Path.Combine(instanceFolder, "Data");
-            return backupFolder;
+            string dataFolder = Path.Combine(instanceFolder, "Data");
+            return dataFolder;
         }
 
         /// <summary>
