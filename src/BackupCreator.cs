@@ -202,20 +202,20 @@ namespace RalnoVel.BakTracker.Business
                 // The USE and each BACKUP are separated by GO so each runs as its own batch.
                 sw.Write("USE ");
                 sw.WriteLine(QuoteName(BackupTask.DatabaseName));
-                sw.WriteLine("GO");
+                sw.WriteLine(SqlHelper.GO);
                 sw.WriteLine("SET NOCOUNT ON");
                 sw.Write("BACKUP DATABASE ");
                 sw.Write(QuoteName(BackupTask.DatabaseName));
                 sw.Write(" TO DISK = '");
                 sw.Write(EscapeLiteral(m_tempBak));
                 sw.WriteLine("'");
-                sw.WriteLine("GO");
+                sw.WriteLine(SqlHelper.GO);
                 sw.Write("BACKUP LOG ");
                 sw.Write(QuoteName(BackupTask.DatabaseName));
                 sw.Write(" TO DISK = '");
                 sw.Write(EscapeLiteral(m_tempTrn));
                 sw.WriteLine("'");
-                sw.WriteLine("GO");
+                sw.WriteLine(SqlHelper.GO);
                 sw.WriteLine("QUIT");
             }
         }
@@ -247,7 +247,7 @@ namespace RalnoVel.BakTracker.Business
         /// <summary>Sets the SQL file name in a member variable.</summary>
         private void SetSqlFileName()
         {
-            m_sqlFileName = Path.Combine(m_tempFolder, BackupTask.Id + ".sql");
+            m_sqlFileName = Path.Combine(m_tempFolder, BackupTask.Id + SqlHelper.DOT_SQL);
         }
 
         /// <summary>Gets the arguments to pass to the SqlCmd process.</summary>

@@ -186,7 +186,7 @@ namespace RalnoVel.BakTracker.Business
             using (var sw = File.CreateText(m_sqlFileName))
             {
                 sw.WriteLine("USE master");
-                sw.WriteLine("GO");
+                sw.WriteLine(SqlHelper.GO);
 
                 // Single-user mode with immediate rollback ends other connections so the drop does
                 // not block on them.
@@ -202,7 +202,7 @@ namespace RalnoVel.BakTracker.Business
                     sw.Write("DROP DATABASE ");
                     sw.WriteLine(QuoteName(RestoreTask.DatabaseName));
                     sw.WriteLine("END");
-                    sw.WriteLine("GO");
+                    sw.WriteLine(SqlHelper.GO);
                 }
 
                 sw.Write("RESTORE DATABASE ");
@@ -223,7 +223,7 @@ namespace RalnoVel.BakTracker.Business
                 sw.Write("' TO '");
                 sw.Write(EscapeLiteral(m_logFileName));
                 sw.WriteLine(@"'");
-                sw.WriteLine("GO");
+                sw.WriteLine(SqlHelper.GO);
                 sw.WriteLine("QUIT");
             }
         }
@@ -255,7 +255,7 @@ namespace RalnoVel.BakTracker.Business
 
         private void SetSqlFileName()
         {
-            m_sqlFileName = Path.Combine(m_tempFolder, Guid.NewGuid().ToString() + ".sql");
+            m_sqlFileName = Path.Combine(m_tempFolder, Guid.NewGuid().ToString() + SqlHelper.DOT_SQL);
         }
 
         private string GetSqlCmdArguments()
