@@ -13,7 +13,7 @@ namespace RalnoVel.BakTracker.Business
         /// <summary>Gets the BackupCreator that is performing the background work</summary>
         public BackupCreator BackupCreator { get; private set; }
         
-        /// <summary>Gets or sets a tag that can be used to identify the worker from within ProgressChanged or RunWorkerCompleted event hadlers</summary>
+        /// <summary>Gets or sets a tag that can be used to identify the worker from within ProgressChanged or RunWorkerCompleted event handlers</summary>
         public object Tag { get; set; }
 
         public BackupCreatorWorker(Guid id)

@@ -44,7 +44,7 @@ namespace RalnoVel.BakTracker.Business
             // Unknown instance list is treated as a match, so validation does not block and the
             // connection attempt decides.
             if (instanceNames == null)
-                return true; // We don'r have instance names, then let SQLCMD try to connect
+                return true; // We don't have instance names, then let SQLCMD try to connect
 
             foreach (string inst in instanceNames)
                 if (s_comparer.Equals(inst, instanceName))
